@@ -1,0 +1,13 @@
+using System.Collections.Concurrent;
+
+namespace ClientPlugins.Timelines.ExchangeCalendar
+{
+    /// <summary>
+    /// The source type and timeline type share one identifier string.
+    /// </summary>
+    public class ExchangeCalendarLoaderPluginConstants
+    {
+        public const string SourceTypeName = "ManicTime/ExchangeCalendar";
+        public const string TimelineTypeName = "ManicTime/ExchangeCalendar";
+    }
+}

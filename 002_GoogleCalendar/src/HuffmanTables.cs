@@ -1,0 +1,6 @@
+internal sealed class HuffmanTables
+{
+    internal HuffmanNode LiteralTree;
+
+    internal HuffmanNode DistanceTree;
+}

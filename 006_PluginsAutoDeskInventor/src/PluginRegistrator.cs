@@ -1,0 +1,13 @@
+using Finkit.ManicTime.Shared.Plugins;
+using ManicTime.Client.Tracker.EventTracking.Publishers.ApplicationTracking;
+
+namespace Plugins.AutoDeskInventor;
+
+[Plugin]
+public class PluginRegistrator
+{
+    public PluginRegistrator(IServiceRegistry serviceRegistry)
+    {
+        serviceRegistry.RegisterInstance<IDocumentRetreiver>(new InventorRetriever());
+    }
+}

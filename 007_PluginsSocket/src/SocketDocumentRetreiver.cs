@@ -1,0 +1,20 @@
+using ManicTime.Client.Tracker.EventTracking.Publishers.ApplicationTracking;
+
+namespace Plugins.Socket
+{
+	public class SocketDocumentRetreiver : IDocumentRetreiver
+	{
+		DocumentSocketServer _socketServer;
+
+		public SocketDocumentRetreiver()
+		{
+			_socketServer = new DocumentSocketServer();
+		}
+
+		public DocumentInfo? GetDocument(ApplicationInfo application)
+		{
+			var documentInfo = DocumentSocketServer.GetDocument(application.ProcessName, application.ProcessId);
+			return documentInfo;
+		}
+	}
+}
