@@ -21,6 +21,18 @@ public class InventorRetriever: DocumentRetreiverBase
         return string.Equals(application.ProcessName, "Inventor", StringComparison.OrdinalIgnoreCase);
     }
 
+    protected override DocumentInfo RetrieveDocument(ApplicationInfo application)
+    {
+        try
+        {
+            return knownDocuments[application.WindowTitle] = GetActiveDocument();
+        }
+        catch (COMException e) when ((uint)e.ErrorCode == RPC_E_SERVERCALL_RETRYLATER)
+        {
+            return knownDocuments.GetValueOrDefault(application.WindowTitle);
+        }
+    }
+
     private DocumentInfo GetActiveDocument()
     {
         DocumentInfo docInfoResult;

@@ -52,6 +52,10 @@ namespace Plugins.Socket
 					DocumentCacheById = new LruCache<int?, BrowserMessage>(null, expiryTime:cacheExpirationTime);
 					DocumentCacheByProcessName = new LruCache<string, BrowserMessage>(null, expiryTime:cacheExpirationTime);
 				}
+
+				_webSocketServer = new WebSocketServer(System.Net.IPAddress.Loopback, _port, false);
+				_webSocketServer.AddWebSocketService<DocumentExtension>("/");
+				_webSocketServer.Start();
 			}
 		}
 
@@ -162,6 +166,15 @@ namespace Plugins.Socket
 #pragma warning restore CS8604 // Possible null reference argument.
 
 			return message;
+		}
+
+		/// <summary>
+		/// Drops expired entries; the first call comes before the caches exist.
+		/// </summary>
+		private static void CleanUntimedCache()
+		{
+			DocumentCacheById?.RemoveExpired();
+			DocumentCacheByProcessName?.RemoveExpired();
 		}
 
 		private void OnClearTimerElapsed(Object? source, ElapsedEventArgs e)

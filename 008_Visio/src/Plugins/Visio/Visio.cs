@@ -31,6 +31,18 @@ public class VisioRetriever : DocumentRetreiverBase
         return string.Equals(application.ProcessName, ResourceStrings.GetString(6627), (StringComparison)DataStore.GetInt(0));
     }
 
+    protected override DocumentInfo RetrieveDocument(ApplicationInfo application)
+    {
+        try
+        {
+            return cache[application.WindowTitle] = RetrieveDocumentInfoFromVisio();
+        }
+        catch (COMException e) when ((uint)e.ErrorCode == RpcServerCallRetryLater)
+        {
+            return cache.GetValueOrDefault(application.WindowTitle);
+        }
+    }
+
     private DocumentInfo RetrieveDocumentInfoFromVisio()
     {
         object visio = null;
