@@ -10,6 +10,8 @@ using Finkit.ManicTime.Plugins.Activities;
 using Finkit.ManicTime.Plugins.Groups;
 using Finkit.ManicTime.Plugins.Timelines;
 using Finkit.ManicTime.Shared.AppSettings;
+using Finkit.ManicTime.Shared.DayStartShifting;
+using Finkit.ManicTime.Shared.Helpers;
 using Finkit.ManicTime.Shared.Time;
 
 namespace ClientPlugins.Timelines.ExchangeCalendar
@@ -47,23 +49,45 @@ namespace ClientPlugins.Timelines.ExchangeCalendar
             Func<Activity> activityFactory = () => _timelineEntityFactory.Create<Activity>(timeline);
             DayStartShift shift = timeline.When.Day.StartShift;
 
-            // The hour and the minute are compared separately. With a shift of 6:30, the time 7:10
-            // fails because 10 < 30. 8:45 passes and widens the range by one day.
-            if (DateTime.Now.Minute >= 0 + shift.StartOffsetMinutes && DateTime.Now.Hour >= 0 + shift.StartHour)
+            // Once today's shifted day has started, the range is widened by one day.
+            if (DateTime.Now.TimeOfDay >= (TimeSpan)shift)
             {
                 // endDate is an int date, and adding 1 takes the query one day further.
                 endDate += 1;
             }
 
-            // ToArray forces the whole download before sorting starts. Load errors are logged, not
-            // thrown, so a failed call can yield fewer appointments or none.
-            var activities = _office365CalenderService.LoadExternalCalendarAppointments(_credentials,
-                timeline.Key, startDate, endDate, null, error => _iIpe.LogError(false, error)).ToArray();
+            // The whole download finishes before sorting starts. Load errors are logged, not
+            // thrown, so a failed call yields no appointments.
+            var activities = LoadActivities(_credentials, _office365CalenderService, _iIpe, (ExchangeCalendarTimeline)timeline,
+                groupFactory, activityFactory, WindowsDayStartShiftHelper.AsStartDateTime(startDate, shift),
+                WindowsDayStartShiftHelper.AsStartDateTime(endDate, shift), shift);
 
             // Results are sorted by EndTime whatever order the service returns them in.
             foreach (Activity a in activities.OrderBy(a => a.EndTime))
             {
                 yield return a;
+            }
+        }
+
+        /// <summary>
+        /// Restores the timeline's saved sign-in into the shared credentials, then imports its items
+        /// for the period; an error is logged and gives no activities.
+        /// </summary>
+        internal static Activity[] LoadActivities(Office365Credentials credentials, Office365CalendarService service,
+            IPE iIpe, ExchangeCalendarTimeline timeline, Func<Group> groupFactory, Func<Activity> activityFactory,
+            DateTime from, DateTime to, TimeSpan dayStartShift)
+        {
+            try
+            {
+                if (timeline.AccessToken != null)
+                    credentials.SetGlobalCredentialsFromTimelineOptions(timeline);
+                return ExchangeCalendarImporter.GetEvents(timeline, groupFactory, activityFactory, from, to, service,
+                    PasswordHelper.DecryptPassword, dayStartShift);
+            }
+            catch (Exception error)
+            {
+                iIpe.LogError(false, error);
+                return new Activity[0];
             }
         }
     }

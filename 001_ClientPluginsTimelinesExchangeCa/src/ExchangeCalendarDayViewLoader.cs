@@ -59,23 +59,23 @@ namespace ClientPlugins.Timelines.ExchangeCalendar
                         Func<Group> groupFactory = () => _timelineEntityFactory.Create<Group>(timeline);
                         Func<Activity> activityFactory = () => _timelineEntityFactory.Create<Activity>(timeline);
                         DayStartShift shift = timeline.When.Day.StartShift;
-                        // The same separate hour and minute check as the fetcher. Because
-                        // toLocalTime lives outside the loop, each timeline that passes adds
-                        // another 24 hours for the timelines after it.
-                        if (DateTime.Now.Minute >= 0 + shift.StartOffsetMinutes && DateTime.Now.Hour >= 0 + shift.StartHour)
+                        // The same check as the fetcher, for this timeline's period alone.
+                        var timelineToLocalTime = toLocalTime;
+                        if (DateTime.Now.TimeOfDay >= (TimeSpan)shift)
                         {
-                            toLocalTime += new TimeSpan(24, 0, 0);
+                            timelineToLocalTime += new TimeSpan(24, 0, 0);
                         }
 
-                        var activities = _office365CalenderService.LoadExternalCalendarAppointments(_credentials,
-                            timeline.Key, fromLocalTime.ToIntDate(), toLocalTime.ToIntDate(), null,
-                            error => _iIpe.LogError(false, error)).ToArray();
+                        var activities = ExchangeCalendarActivityFetcher.LoadActivities(_credentials, _office365CalenderService,
+                            _iIpe, (ExchangeCalendarTimeline)timeline, groupFactory, activityFactory, fromLocalTime,
+                            timelineToLocalTime, shift);
 
-                        // This runs once per timeline, and each call maps every timeline key to
-                        // this timeline's activities. With three timelines the callback fires
-                        // three times.
-                        onLoadComplete(timelinesWithTimestamps.Keys.ToDictionary(t => t,
-                            t => (DayViewLoadResult?)new DayViewLoadResult(activities, new Folder[0], null)), null);
+                        // This runs once per timeline and reports that timeline with its own
+                        // activities.
+                        onLoadComplete(new Dictionary<Timeline, DayViewLoadResult?>
+                        {
+                            [timeline] = new DayViewLoadResult(activities, new Folder[0], null)
+                        }, null);
                     }
                 }
                 catch (Exception ex)
@@ -88,5 +88,7 @@ namespace ClientPlugins.Timelines.ExchangeCalendar
                 return;
             });
         }
+
+        public int Priority => 8;
     }
 }

@@ -51,9 +51,8 @@ namespace ClientPlugins.Timelines.ExchangeCalendar
         }
 
         /// <summary>
-        /// Builds activities from Office 365 items. Only all-day items and items starting exactly
-        /// at the shifted period start are kept, so a meeting starting at any other time yields
-        /// nothing.
+        /// Builds activities from Office 365 items. Every timed item is kept; an all-day item only
+        /// where the period starts.
         /// </summary>
         private static Activity[] ToActivities(Func<Activity> getNewActivity,
             Func<Finkit.ManicTime.Plugins.Groups.Group> getNewGroup, Office365CalendarItem[] calendarItems,
@@ -67,9 +66,9 @@ namespace ClientPlugins.Timelines.ExchangeCalendar
             @group.Color = ColorHelper.RgbValuesToColor(235, 140, 35);
             foreach (var calendarItem in calendarItems)
             {
-                // The comparison is exact, so a start differing by even a second from the shifted
-                // start is skipped.
-                if (calendarItem.isAllDay ||
+                // An all-day item starts at midnight of its day, which is the period's start in
+                // unshifted time.
+                if (!calendarItem.isAllDay ||
                     @from.GetShiftedTime(dayStartShift) == calendarItem.start.dateTime)
                 {
                     var activity = getNewActivity();
@@ -109,8 +108,8 @@ namespace ClientPlugins.Timelines.ExchangeCalendar
         }
 
         /// <summary>
-        /// Same mapping for legacy Exchange items; here the start is converted to local time before
-        /// the exact match against the shifted period start.
+        /// Same mapping for legacy Exchange items; here an all-day start is converted to local time
+        /// before the match against the period start.
         /// </summary>
         private static Activity[] ToActivities(Func<Activity> getNewActivity,
             Func<Finkit.ManicTime.Plugins.Groups.Group> getNewGroup, CalendarItemType[] calendarItems, DateTime @from,
@@ -124,7 +123,7 @@ namespace ClientPlugins.Timelines.ExchangeCalendar
             @group.DisplayKey = @group.DisplayName;
             foreach (var calendarItem in calendarItems)
             {
-                if (calendarItem.IsAllDayEvent ||
+                if (!calendarItem.IsAllDayEvent ||
                     @from.GetShiftedTime(dayStartShift) == calendarItem.Start.ToLocalTime())
                 {
                     var activity = getNewActivity();

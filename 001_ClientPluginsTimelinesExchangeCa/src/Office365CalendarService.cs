@@ -29,6 +29,10 @@ public class Office365CalendarService
         _timelinesMessageClient = timelinesMessageClient;
     }
 
+    /// <summary>The Graph API's base address, a setting; by default the real service.</summary>
+    private static readonly string GraphBaseAddress =
+        Environment.GetEnvironmentVariable("EXCHANGE_GRAPH_URL") ?? "https://graph.microsoft.com/v1.0/";
+
     public async Task<Office365CalendarItem[]> GetCalendarItems(DateTime from, DateTime to,
         ExchangeCalendarTimeline timeline = null)
     {
@@ -41,7 +45,7 @@ public class Office365CalendarService
         client.DefaultRequestHeaders.Add("client-Agent", "Office365CalendarService");
         client.DefaultRequestHeaders.Authorization = token;
         var result = await client.GetAsync(
-            $"https://graph.microsoft.com/v1.0/me/calendarView?startDateTime={from:yyyy-MM-dd'T'HH':'mm':'ss}&endDateTime={to:yyyy-MM-dd'T'HH':'mm':'ss}&$top=1000&$select=subject,start,end,attendees,type,categories,isOrganizer,importance")
+            $"{GraphBaseAddress}me/calendarView?startDateTime={from:yyyy-MM-dd'T'HH':'mm':'ss}&endDateTime={to:yyyy-MM-dd'T'HH':'mm':'ss}&$top=1000&$select=subject,start,end,attendees,type,categories,isOrganizer,importance,isAllDay,location")
             .ConfigureAwait(false);
 
         // The body is read first so a failure message can include it.

@@ -104,3 +104,47 @@ namespace Finkit.ManicTime.Shared
         private bool IsExpired(DateTime setAt) => DateTime.UtcNow - setAt >= _expiryTime;
     }
 }
+
+namespace Finkit.ManicTime.Shared.Helpers
+{
+    public static class ColorHelper
+    {
+        /// <summary>A colour as the host stores it: 0xRRGGBB.</summary>
+        public static int RgbValuesToColor(int red, int green, int blue) => (red << 16) | (green << 8) | blue;
+    }
+
+    public static class EnumerableExtensions
+    {
+        public static void Each<T>(this IEnumerable<T> items, Action<T> action)
+        {
+            foreach (var item in items)
+                action(item);
+        }
+    }
+
+    public static class DateTimeOffsetExtensions
+    {
+        public static string FormatIso8601(this DateTimeOffset time) => time.ToString("o", System.Globalization.CultureInfo.InvariantCulture);
+    }
+
+    /// <summary>
+    /// Stand-in for the host's protection of stored secrets (Windows data protection, not on this
+    /// machine): here a stored secret is its UTF-8 text in base64.
+    /// </summary>
+    public static class PasswordHelper
+    {
+        public static string DecryptPassword(string protectedText) =>
+            System.Text.Encoding.UTF8.GetString(Convert.FromBase64String(protectedText));
+    }
+}
+
+namespace Finkit.ManicTime.Shared.Json
+{
+    public static class JsonSettings
+    {
+        public static readonly Newtonsoft.Json.JsonSerializerSettings Default = new()
+        {
+            MissingMemberHandling = Newtonsoft.Json.MissingMemberHandling.Ignore
+        };
+    }
+}

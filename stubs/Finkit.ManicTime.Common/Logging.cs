@@ -7,12 +7,12 @@ namespace Finkit.ManicTime.Shared.Logging
     {
         public static void WriteError(Exception exception)
         {
-            Console.Error.WriteLine("error: " + exception.GetBaseException().Message);
+            Console.Error.WriteLine($"error: {exception.GetBaseException().GetType().Name}: {exception.GetBaseException().Message}");
         }
     }
 }
 
-namespace Finkit.ManicTime.Common
+namespace Finkit.ManicTime.Common.Servers.Repositories
 {
     /// <summary>The host's error reporter; the flag tells whether the user is shown the error.</summary>
     public class IPE

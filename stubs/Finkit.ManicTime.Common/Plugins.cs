@@ -105,11 +105,17 @@ namespace Finkit.ManicTime.Shared.ObjectBuilding
             }
         }
 
+        /// <summary>A service, or a class that can be built; values such as strings and dates are never made up.</summary>
+        private bool CanResolve(Type type) =>
+            _instances.ContainsKey(type) || _lazy.Contains(type) ||
+            (type.IsClass && !type.IsAbstract && !type.IsArray && type.Assembly != typeof(object).Assembly);
+
         public object Build(Type type, params ConstructorParameter[] parameters)
         {
             if (type.IsInterface || type.IsAbstract)
                 throw new InvalidOperationException($"No service registered for {type.FullName}.");
-            var constructor = type.GetConstructors().OrderByDescending(c => c.GetParameters().Length).First();
+            var constructor = type.GetConstructors().OrderByDescending(c => c.GetParameters().Length)
+                .First(c => c.GetParameters().All(p => parameters.Any(g => g.Type == p.ParameterType) || CanResolve(p.ParameterType)));
             var arguments = constructor.GetParameters()
                 .Select(p => parameters.FirstOrDefault(c => c.Type == p.ParameterType)?.Value ?? Resolve(p.ParameterType))
                 .ToArray();

@@ -1,14 +1,30 @@
 // Stand-in for the host program's plug-in loading and tracking calls (the host is not part of this
 // project): plug-in classes are built by constructor injection from one shared container.
 using System;
+using System.Collections.Generic;
+using System.Globalization;
 using System.IO;
 using System.Linq;
 using System.Reflection;
+using System.Threading;
+using Finkit.ManicTime.Client.Plugins.TimelineSource.Panels;
+using Finkit.ManicTime.Client.Plugins.TimelineSource.Panels.DataSets;
+using Finkit.ManicTime.Client.Timelines.Messaging;
+using Finkit.ManicTime.Client.Views.DayView;
+using Finkit.ManicTime.Common;
+using Finkit.ManicTime.Common.Servers.Repositories;
 using Finkit.ManicTime.Plugins;
+using Finkit.ManicTime.Plugins.Activities;
+using Finkit.ManicTime.Plugins.Timelines;
+using Finkit.ManicTime.Shared.AppSettings;
+using Finkit.ManicTime.Shared.DayStartShifting;
 using Finkit.ManicTime.Shared.Logging;
 using Finkit.ManicTime.Shared.ObjectBuilding;
 using Finkit.ManicTime.Shared.Plugins;
+using Finkit.ManicTime.Shared.Plugins.ServiceProviders.Manager;
+using Finkit.ManicTime.Shared.Time;
 using ManicTime.Client.Tracker.EventTracking.Publishers.ApplicationTracking;
+using Newtonsoft.Json.Linq;
 
 namespace Host;
 
@@ -20,9 +36,24 @@ public class PluginHost
     {
         _output = output;
         Container = new ServiceContainer();
+        var entityFactory = new TimelineEntityFactory();
+        Registry = new TimelineRegistry(entityFactory);
+        Container.RegisterInstance<ITimelineEntityFactory>(entityFactory);
+        Container.RegisterInstance<ITimelineTypeRegistry>(Registry);
+        Container.RegisterInstance<ITimelineFactory>(Registry);
+        Container.RegisterInstance<ISourceTypeRegistry>(Registry);
+        Container.RegisterInstance<ITranslator>(new Translator());
+        Container.RegisterInstance(new GlobalAppSettings());
+        Container.RegisterInstance(new TimelinesMessageClient());
+        Container.RegisterInstance(new IPE());
     }
 
+    public TimelineRegistry Registry { get; }
+
     public ServiceContainer Container { get; }
+
+    /// <summary>How long a day view loader may take to report.</summary>
+    public TimeSpan LoadTimeout { get; set; } = TimeSpan.FromSeconds(60);
 
     /// <summary>Builds every [Plugin] class of the plug-in assemblies in the folder.</summary>
     public void LoadPlugins(string folder)
@@ -60,12 +91,20 @@ public class PluginHost
                 case "document":
                     Document(words[1].Split(' ', 3));
                     break;
+                case "timeline":
+                    Timeline(words[1].Split(' ', 4));
+                    break;
+                case "shift":
+                    var shift = TimeSpan.ParseExact(words[1], @"h\:mm", CultureInfo.InvariantCulture);
+                    GlobalAppSettings.DayStartShift = new DayStartShift(shift.Hours, shift.Minutes);
+                    _output.WriteLine($"shift: {shift:hh\\:mm}");
+                    break;
                 default:
                     _output.WriteLine("unknown command: " + words[0]);
                     break;
             }
         }
-        catch (Exception e) when (e is IndexOutOfRangeException or FormatException)
+        catch (Exception e) when (e is IndexOutOfRangeException or FormatException or KeyNotFoundException or Newtonsoft.Json.JsonException)
         {
             _output.WriteLine("usage: " + e.Message);
         }
@@ -87,6 +126,53 @@ public class PluginHost
         _output.WriteLine(document == null
             ? "document: none"
             : $"document: {document.DocumentType} | {document.DocumentGroupName} | {document.DocumentName}");
+    }
+
+    /// <summary>
+    /// Creates the timeline with its type's factory and the given properties, then lists what the
+    /// type's activity fetcher gives for the days, and what its day view loader gives for them.
+    /// </summary>
+    private void Timeline(string[] args)
+    {
+        var type = args[0];
+        var first = DateTime.ParseExact(args[1], "yyyy-MM-dd", CultureInfo.InvariantCulture);
+        var last = DateTime.ParseExact(args[2], "yyyy-MM-dd", CultureInfo.InvariantCulture);
+        var timeline = Registry.TimelineFactories[type]();
+        foreach (var property in JObject.Parse(args.Length > 3 ? args[3] : "{}").Properties())
+            timeline.Properties[property.Name] = property.Value is JValue value ? value.Value : property.Value;
+
+        _output.WriteLine("fetcher:");
+        try
+        {
+            Print(Registry.ActivityFetchers[type].Enumerate(timeline, first.ToIntDate(), last.ToIntDate(), null, false).ToArray());
+        }
+        catch (Exception e)
+        {
+            ApplicationLog.WriteError(e);
+        }
+
+        _output.WriteLine("day view:");
+        var shift = (TimeSpan)GlobalAppSettings.DayStartShift;
+        var done = new ManualResetEventSlim();
+        Registry.DayViewLoaders[type].BeginLoad(new Dictionary<Timeline, object> { [timeline] = null },
+            WindowsDayStartShiftHelper.AsStartDateTime(first.ToIntDate(), shift),
+            WindowsDayStartShiftHelper.AsStartDateTime(last.ToIntDate() + 1, shift),
+            (results, error) =>
+            {
+                if (error != null)
+                    ApplicationLog.WriteError(error);
+                if (results.TryGetValue(timeline, out var result) && result != null)
+                    Print(result.Activities);
+                done.Set();
+            });
+        if (!done.Wait(LoadTimeout))
+            _output.WriteLine("day view: no answer");
+    }
+
+    private void Print(IEnumerable<Activity> activities)
+    {
+        foreach (var a in activities.OrderBy(a => a.StartTime).ThenBy(a => a.DisplayName))
+            _output.WriteLine($"  {a.StartTime:yyyy-MM-dd HH:mm} - {a.EndTime:yyyy-MM-dd HH:mm} | {a.Group?.DisplayName} | {a.DisplayName}{(a.IsActive ? "" : " | inactive")}");
     }
 
     private static DocumentInfo Ask(IDocumentRetreiver retriever, ApplicationInfo application)
