@@ -3,7 +3,7 @@
 # commands on standard input. The settings below point the plug-ins at the stand-ins.
 set -euo pipefail
 cd "$(dirname "$0")"
-dotnet build Plugins.slnx -v q -nologo -clp:ErrorsOnly >&2
+dotnet build Plugins.slnx -v q -nologo "-clp:ErrorsOnly;NoSummary" >&2
 export STUB_SERVER_PORT="${STUB_SERVER_PORT:-29380}"
 export EXCHANGE_GRAPH_URL="http://localhost:$STUB_SERVER_PORT/graph/v1.0/"
 export EXCHANGE_EWS_URL="http://localhost:$STUB_SERVER_PORT/ews/Exchange.asmx"

@@ -9,6 +9,7 @@ using System.IO;
 using System.Linq;
 using System.Net;
 using System.Text;
+using System.Threading;
 using System.Xml.Linq;
 using Newtonsoft.Json.Linq;
 
@@ -22,22 +23,42 @@ public static class Program
 
     public static void Main(string[] args)
     {
-        var data = JObject.Parse(File.ReadAllText(args[0]));
         var port = Environment.GetEnvironmentVariable("STUB_SERVER_PORT") ?? "29380";
+        Start(JObject.Parse(File.ReadAllText(args[0])), port);
+        Console.WriteLine($"stand-in servers on http://localhost:{port}/");
+        Thread.Sleep(Timeout.Infinite);
+    }
+
+    /// <summary>Starts answering on localhost at the port, on a background thread.</summary>
+    public static HttpListener Start(JObject data, string port)
+    {
         var listener = new HttpListener();
         listener.Prefixes.Add($"http://localhost:{port}/");
         listener.Start();
-        Console.WriteLine($"stand-in servers on http://localhost:{port}/");
+        new Thread(() => Serve(listener, data)) { IsBackground = true }.Start();
+        return listener;
+    }
+
+    private static void Serve(HttpListener listener, JObject data)
+    {
         while (true)
         {
-            var context = listener.GetContext();
+            HttpListenerContext context;
+            try
+            {
+                context = listener.GetContext();
+            }
+            catch (HttpListenerException)
+            {
+                return;
+            }
+
             try
             {
                 var (status, contentType, body) = Answer(data, context.Request);
                 context.Response.StatusCode = status;
                 context.Response.ContentType = contentType;
-                var bytes = Encoding.UTF8.GetBytes(body);
-                context.Response.OutputStream.Write(bytes);
+                context.Response.OutputStream.Write(Encoding.UTF8.GetBytes(body));
             }
             catch (Exception e)
             {
@@ -49,7 +70,7 @@ public static class Program
         }
     }
 
-    public static (int, string, string) Answer(JObject data, HttpListenerRequest request)
+    private static (int, string, string) Answer(JObject data, HttpListenerRequest request)
     {
         var authorization = request.Headers["Authorization"] ?? "";
         if (!authorization.StartsWith("Bearer ") || authorization.Length <= "Bearer ".Length)
