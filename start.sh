@@ -3,7 +3,8 @@
 # commands on standard input. The settings below point the plug-ins at the stand-ins.
 set -euo pipefail
 cd "$(dirname "$0")"
-dotnet build Plugins.slnx -v q -nologo "-clp:ErrorsOnly;NoSummary" >&2
+log=$(mktemp)
+dotnet build Plugins.slnx -nologo -v q >"$log" 2>&1 || { cat "$log" >&2; exit 1; }
 export STUB_SERVER_PORT="${STUB_SERVER_PORT:-29380}"
 export EXCHANGE_GRAPH_URL="http://localhost:$STUB_SERVER_PORT/graph/v1.0/"
 export EXCHANGE_EWS_URL="http://localhost:$STUB_SERVER_PORT/ews/Exchange.asmx"
