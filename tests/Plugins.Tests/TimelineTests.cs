@@ -2,6 +2,8 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Threading;
 using ClientPlugins.Timelines.ExchangeCalendar;
+using ClientPlugins.Timelines.OutlookCalendar;
+using ClientPlugins.Timelines.OutlookCalendar.Wizard;
 using Finkit.ManicTime.Client.Views.DayView;
 using Finkit.ManicTime.Plugins.Timelines;
 using Xunit;
@@ -184,6 +186,20 @@ public class TimelineTests
         {
             System.Environment.SetEnvironmentVariable("OUTLOOK_DATA_FILE", dataFile);
         }
+    }
+
+    [Fact]
+    public void OutlookWizardListsCalendarFoldersWithTheEditedTimelinesChecked()
+    {
+        var wizard = (AddOutlookCalendarSourceTimelineViewModel)_host.Host.Registry.AddTimelineViewModelFactories["ManicTime/OutlookCalendar"]();
+        var edited = (OutlookCalendarTimeline)Create("ManicTime/OutlookCalendar");
+        edited.OutlookCalendars = new List<OutlookCalendar> { new() { Name = "Team", OutlookCalendarId = "cal-2" } };
+        wizard.State.EditedTimeline = edited;
+
+        wizard.OnViewLoaded(false);
+
+        Assert.Equal(new[] { "Calendar cal-1 False", "Team cal-2 True" },
+            wizard.OutlookCalendars.Select(c => $"{c.OutlookCalendarFolder.Name} {c.OutlookCalendarFolder.Id} {c.IsChecked}"));
     }
 
     private Timeline Create(string type) => _host.Host.Registry.TimelineFactories[type]();
