@@ -262,8 +262,8 @@ public class AddOutlookCalendarSourceTimelineViewModel : WizardModel<TimelineEdi
 
             if (isCreatingNewSource)
             {
-                timeline = (OutlookCalendarTimeline) timelineFactory.Create("Outlook Calendar", "Outlook Calendar");
-                timeline.SourceTypeName = "Outlook Calendar";
+                timeline = (OutlookCalendarTimeline) timelineFactory.Create(OutlookCalendarLoaderPlugin.TimelineTypeName, "Outlook Calendar");
+                timeline.SourceTypeName = OutlookCalendarLoaderPlugin.SourceTypeName;
             }
             else
             {
