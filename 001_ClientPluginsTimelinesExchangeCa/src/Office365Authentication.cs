@@ -31,7 +31,7 @@ public class Office365Authentication
         // would keep the bytes that were restored earlier.
         pca.UserTokenCache.SetAfterAccess(TokenCacheAfterAccessNotification);
 
-        var authenticationResult = await pca.AcquireTokenInteractive(new[] {"User.Read"}).ExecuteAsync();
+        var authenticationResult = await pca.AcquireTokenInteractive(new[] {"User.Read", "Calendars.Read"}).ExecuteAsync();
         _credentials.SetGlobalCredentials(authenticationResult, _tokenCache, SerializedTokenCacheFormat);
     }
 
@@ -63,7 +63,7 @@ public class Office365Authentication
             // When no account is found this passes null, and MSAL then asks for interactive
             // sign-in through MsalUiRequiredException.
             var authenticationResult =
-                await pca.AcquireTokenSilent(new[]{"User.Read"}, accounts.FirstOrDefault()).ExecuteAsync();
+                await pca.AcquireTokenSilent(new[]{"User.Read", "Calendars.Read"}, accounts.FirstOrDefault()).ExecuteAsync();
             
             _credentials.SetGlobalCredentials(authenticationResult, _tokenCache, SerializedTokenCacheFormat);
         }

@@ -65,9 +65,10 @@ public class Office365CalendarService
 
     private async Task VerifyAccessToken(ExchangeCalendarTimeline timeline = null)
     {
-        // Renewal happens only once ValidUntilUtc is already earlier than now; until then the
-        // stored token is reused as is.
-        if (!(_globCredentials.ValidUntilUtc < DateTime.UtcNow.Add(TimeSpan.FromMinutes(0))))
+        // Renewal happens once ValidUntilUtc is less than five minutes away, so a request does not
+        // reach the service with a token that expires on the way; until then the stored token is
+        // reused as is.
+        if (!(_globCredentials.ValidUntilUtc < DateTime.UtcNow.Add(TimeSpan.FromMinutes(5))))
             return;
 
         // With no cached token there is nothing to refresh from, so a full sign-in runs; otherwise
