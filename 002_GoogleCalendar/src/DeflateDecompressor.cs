@@ -369,8 +369,8 @@ internal sealed class DeflateDecompressor
 
         internal void ReadRaw(byte[] buffer, int offset, int count)
         {
-            int read = stream.Read(buffer, offset, count);
-            position += read << 3;
+            stream.ReadExactly(buffer, offset, count);
+            position += count << 3;
         }
     }
 

@@ -128,7 +128,12 @@ namespace ClientPlugins.Timelines.GoogleCalendar.Wizard {
 
 				// When editing, the stored timeline's key is used, so no new sign-in is needed and
 				// the authorize command is disabled below.
-				await ShowCalendarList();
+				try {
+					await ShowCalendarList();
+				}
+				catch( Exception exception ) {
+					Error = exception;
+				}
 			}
 
 			AuthorizeCommand.CanExecute = isNewTimeline;
@@ -238,7 +243,7 @@ namespace ClientPlugins.Timelines.GoogleCalendar.Wizard {
 			googleCalendarTimeline.UpdateInterval = TimeSpan.FromMinutes( BinaryData.GetDouble( 0 ) );
 
 			var googleCalendarListItemArray
-				= CalendarList.Where( x => x.IsChecked ).ToArray();
+				= ( CalendarList ?? new GoogleCalendarListItem[0] ).Where( x => x.IsChecked ).ToArray();
 			// At least one calendar must be picked; otherwise the error is shown and the page does
 			// not advance.
 			if( !googleCalendarListItemArray.Any() ) {
