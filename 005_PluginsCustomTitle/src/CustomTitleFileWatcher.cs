@@ -106,7 +106,7 @@ public class CustomTitleFileWatcher
     private void OnRenamed(object sender, RenamedEventArgs e)
     {
         // Raises Changed when the file's folder is renamed away, when a folder is renamed into its
-        // place holding the file, or when the file itself is renamed away.
+        // place holding the file, or when the file itself is renamed away or into its place.
         var renamedPath = string.Compare(e.OldFullPath, _rootPath, StringComparison.OrdinalIgnoreCase) == 0 &&
                           File.Exists(Path.Combine(e.FullPath, _name));
 
@@ -115,7 +115,9 @@ public class CustomTitleFileWatcher
 
         var wasInParentPath = string.Compare(e.OldFullPath, _path, StringComparison.OrdinalIgnoreCase) == 0;
 
-        if (renamedPath || isInParentPath || wasInParentPath)
+        var isPath = string.Compare(e.FullPath, _path, StringComparison.OrdinalIgnoreCase) == 0;
+
+        if (renamedPath || isInParentPath || wasInParentPath || isPath)
             OnChanged();
     }
 

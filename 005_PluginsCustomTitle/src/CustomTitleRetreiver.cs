@@ -19,6 +19,7 @@ namespace Plugins.CustomTitle
         private readonly object lockObj = new object();
 
         private CustomTitleFileWatcher commonRuleFileWatcher;
+        private CustomTitleFileWatcher localRuleFileWatcher;
 
         #region File paths
         private string localRulesFilePath;
@@ -53,9 +54,8 @@ namespace Plugins.CustomTitle
                 if (localRulesFilePath == null)
                 {
                     localRulesFilePath = GetLocalRulesFilePath();
-                    // Reading the local path is the only thing that starts the watcher, and it
-                    // watches only the local rules file. An edit to the common file is picked up
-                    // only after the local file changes or the cache is cleared.
+                    // Reading the local path is the only thing that starts the watchers, one on the
+                    // local rules file and one on the common rules file.
                     WatchFileChange();
                 }
 
@@ -265,7 +265,10 @@ namespace Plugins.CustomTitle
 
                 // This runs inside the LocalRuleFile getter after the path is assigned, so reading
                 // LocalRuleFile here does not re-enter WatchFileChange.
-                commonRuleFileWatcher = new CustomTitleFileWatcher(LocalRuleFile);
+                localRuleFileWatcher = new CustomTitleFileWatcher(LocalRuleFile);
+                localRuleFileWatcher.Changed += CommonRuleFileWatcherOnChanged;
+                localRuleFileWatcher.Start();
+                commonRuleFileWatcher = new CustomTitleFileWatcher(CommonRulesFile);
                 commonRuleFileWatcher.Changed += CommonRuleFileWatcherOnChanged;
                 commonRuleFileWatcher.Start();
             }
@@ -284,6 +287,9 @@ namespace Plugins.CustomTitle
             commonRuleFileWatcher.Stop();
             commonRuleFileWatcher.Changed -= CommonRuleFileWatcherOnChanged;
             commonRuleFileWatcher = null;
+            localRuleFileWatcher.Stop();
+            localRuleFileWatcher.Changed -= CommonRuleFileWatcherOnChanged;
+            localRuleFileWatcher = null;
         }
 
         private void CommonRuleFileWatcherOnChanged(object sender, EventArgs eventArgs)

@@ -84,6 +84,14 @@ public class DocumentRetrieverTests
         WriteRules(_host.LocalRulesFile, "edited\t(.*) - New");
         Assert.Contains("document: CustomTitle | b | b", WaitForDocument("edited 8 b - New"));
         Assert.Contains("document: CustomTitle | c | c", Document("edited 8 c - Common"));
+
+        // An editor that saves by renaming a temporary file onto the rule file.
+        WriteRules(_host.LocalRulesFile + ".tmp", "edited\t(.*) - Renamed");
+        File.Move(_host.LocalRulesFile + ".tmp", _host.LocalRulesFile, true);
+        Assert.Contains("document: CustomTitle | d | d", WaitForDocument("edited 8 d - Renamed"));
+
+        WriteRules(_host.CommonRulesFile, "edited\t(.*) - Shared");
+        Assert.Contains("document: CustomTitle | e | e", WaitForDocument("edited 8 e - Shared"));
         File.Delete(_host.CommonRulesFile);
     }
 
