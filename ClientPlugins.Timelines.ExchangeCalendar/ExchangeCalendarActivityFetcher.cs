@@ -24,22 +24,22 @@ namespace ClientPlugins.Timelines.ExchangeCalendar
     {
         private readonly ITimelineEntityFactory _timelineEntityFactory;
         private readonly Office365Credentials _credentials;
-        private readonly Office365CalendarService _office365CalenderService;
-        private readonly IPE _iIpe;
+        private readonly Office365CalendarService _office365CalendarService;
+        private readonly IPE _ipe;
         private readonly GlobalAppSettings _globalAppSettings;
 
         public ExchangeCalendarActivityFetcher(
             ITimelineEntityFactory timelineEntityFactory, 
             Office365Credentials credentials, 
-            Office365CalendarService office365CalenderService,
-            IPE iIpe, 
+            Office365CalendarService office365CalendarService,
+            IPE ipe, 
             GlobalAppSettings globalAppSettings)
         {
             _timelineEntityFactory = timelineEntityFactory;
             _credentials = credentials;
             _globalAppSettings = globalAppSettings;
-            _iIpe = iIpe;
-            _office365CalenderService = office365CalenderService;
+            _ipe = ipe;
+            _office365CalendarService = office365CalendarService;
         }
 
         public IEnumerable<Activity> Enumerate(Timeline timeline, int startDate, int endDate, string? query,
@@ -50,7 +50,7 @@ namespace ClientPlugins.Timelines.ExchangeCalendar
             DayStartShift shift = timeline.When.Day.StartShift;
 
             // Once today's shifted day has started, the range is widened by one day.
-            if (DateTime.Now.TimeOfDay >= (TimeSpan)shift)
+            if (DateTime.Now.TimeOfDay >= shift)
             {
                 // endDate is an int date, and adding 1 takes the query one day further.
                 endDate += 1;
@@ -58,7 +58,7 @@ namespace ClientPlugins.Timelines.ExchangeCalendar
 
             // The whole download finishes before sorting starts. Load errors are logged, not
             // thrown, so a failed call yields no appointments.
-            var activities = LoadActivities(_credentials, _office365CalenderService, _iIpe, (ExchangeCalendarTimeline)timeline,
+            var activities = LoadActivities(_credentials, _office365CalendarService, _ipe, (ExchangeCalendarTimeline)timeline,
                 groupFactory, activityFactory, WindowsDayStartShiftHelper.AsStartDateTime(startDate, shift),
                 WindowsDayStartShiftHelper.AsStartDateTime(endDate, shift), shift);
 
@@ -74,7 +74,7 @@ namespace ClientPlugins.Timelines.ExchangeCalendar
         /// for the period; an error is logged and gives no activities.
         /// </summary>
         internal static Activity[] LoadActivities(Office365Credentials credentials, Office365CalendarService service,
-            IPE iIpe, ExchangeCalendarTimeline timeline, Func<Group> groupFactory, Func<Activity> activityFactory,
+            IPE ipe, ExchangeCalendarTimeline timeline, Func<Group> groupFactory, Func<Activity> activityFactory,
             DateTime from, DateTime to, TimeSpan dayStartShift)
         {
             try
@@ -86,7 +86,7 @@ namespace ClientPlugins.Timelines.ExchangeCalendar
             }
             catch (Exception error)
             {
-                iIpe.LogError(false, error);
+                ipe.LogError(false, error);
                 return new Activity[0];
             }
         }

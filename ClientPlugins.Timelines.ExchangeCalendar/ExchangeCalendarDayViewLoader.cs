@@ -20,28 +20,26 @@ namespace ClientPlugins.Timelines.ExchangeCalendar
     /// Day view loader that fetches calendar appointments on a background work item. It reports
     /// back through onLoadComplete.
     /// </summary>
-    public class 
-        ExchangeCalendarDayViewLoader : IDayViewLoader
+    public class ExchangeCalendarDayViewLoader : IDayViewLoader
     {
         private readonly ITimelineEntityFactory _timelineEntityFactory;
         private readonly Office365Credentials _credentials;
-        private readonly Office365CalendarService _office365CalenderService;
-        private readonly IPE _iIpe;
+        private readonly Office365CalendarService _office365CalendarService;
+        private readonly IPE _ipe;
         private readonly GlobalAppSettings _globalAppSettings;
 
         public ExchangeCalendarDayViewLoader(
             ITimelineEntityFactory timelineEntityFactory, 
             Office365Credentials credentials, 
-            Office365CalendarService office365CalenderService, 
-            IPE iIpe, 
+            Office365CalendarService office365CalendarService, 
+            IPE ipe, 
             GlobalAppSettings globalAppSettings)
         {
             _timelineEntityFactory = timelineEntityFactory;
             _credentials = credentials;
             _globalAppSettings = globalAppSettings;
-            _iIpe = iIpe;
-            _office365CalenderService = office365CalenderService;
-            
+            _ipe = ipe;
+            _office365CalendarService = office365CalendarService;
         }
 
         public void BeginLoad(Dictionary<Timeline, object?> timelinesWithTimestamps, DateTime fromLocalTime,
@@ -61,13 +59,13 @@ namespace ClientPlugins.Timelines.ExchangeCalendar
                         DayStartShift shift = timeline.When.Day.StartShift;
                         // The same check as the fetcher, for this timeline's period alone.
                         var timelineToLocalTime = toLocalTime;
-                        if (DateTime.Now.TimeOfDay >= (TimeSpan)shift)
+                        if (DateTime.Now.TimeOfDay >= shift)
                         {
                             timelineToLocalTime += new TimeSpan(24, 0, 0);
                         }
 
-                        var activities = ExchangeCalendarActivityFetcher.LoadActivities(_credentials, _office365CalenderService,
-                            _iIpe, (ExchangeCalendarTimeline)timeline, groupFactory, activityFactory, fromLocalTime,
+                        var activities = ExchangeCalendarActivityFetcher.LoadActivities(_credentials, _office365CalendarService,
+                            _ipe, (ExchangeCalendarTimeline)timeline, groupFactory, activityFactory, fromLocalTime,
                             timelineToLocalTime, shift);
 
                         // This runs once per timeline and reports that timeline with its own
@@ -84,8 +82,6 @@ namespace ClientPlugins.Timelines.ExchangeCalendar
                     // on.
                     onLoadComplete(timelinesWithTimestamps.Keys.ToDictionary(t => t, t => (DayViewLoadResult?)null), ex);
                 }
-
-                return;
             });
         }
 

@@ -22,8 +22,8 @@ namespace ClientPlugins.Timelines.ExchangeCalendar
         public static Activity[] GetEvents(
             ExchangeCalendarTimeline timeline,
             Func<Finkit.ManicTime.Plugins.Groups.Group> getNewGroup,
-            Func<Activity> getNewActivity, DateTime @from, DateTime to,
-            Office365CalendarService office365CalenderService, Func<string, string> decryptPassword, TimeSpan dayStartShift)
+            Func<Activity> getNewActivity, DateTime from, DateTime to,
+            Office365CalendarService office365CalendarService, Func<string, string> decryptPassword, TimeSpan dayStartShift)
         {
             // Both properties must be present for the legacy path; a token cache without a
             // calendar id falls through to the access-token check.
@@ -41,7 +41,7 @@ namespace ClientPlugins.Timelines.ExchangeCalendar
             {
                 // Blocks on the async call with .Result, so this method waits for the service and
                 // surfaces its failures as an AggregateException.
-                var items = office365CalenderService.GetCalendarItems(from, to, timeline).Result;
+                var items = office365CalendarService.GetCalendarItems(from, to, timeline).Result;
                 return ToActivities(getNewActivity, getNewGroup, items, from, to, dayStartShift);
             }
             else
@@ -56,46 +56,46 @@ namespace ClientPlugins.Timelines.ExchangeCalendar
         /// </summary>
         private static Activity[] ToActivities(Func<Activity> getNewActivity,
             Func<Finkit.ManicTime.Plugins.Groups.Group> getNewGroup, Office365CalendarItem[] calendarItems,
-            DateTime @from, DateTime to, TimeSpan dayStartShift)
+            DateTime from, DateTime to, TimeSpan dayStartShift)
         {
             var activities = new List<Activity>();
             var group = getNewGroup();
             group.SourceId = "ExchangeCalenderGroup";
-            @group.DisplayName = "ExchangeCalenderGroup";
-            @group.DisplayKey = @group.DisplayName;
-            @group.Color = ColorHelper.RgbValuesToColor(235, 140, 35);
+            group.DisplayName = "ExchangeCalenderGroup";
+            group.DisplayKey = group.DisplayName;
+            group.Color = ColorHelper.RgbValuesToColor(235, 140, 35);
             foreach (var calendarItem in calendarItems)
             {
                 // An all-day item starts at midnight of its day, which is the period's start in
                 // unshifted time.
                 if (!calendarItem.isAllDay ||
-                    @from.GetShiftedTime(dayStartShift) == calendarItem.start.dateTime)
+                    from.GetShiftedTime(dayStartShift) == calendarItem.start.dateTime)
                 {
                     var activity = getNewActivity();
                     activity.SourceId = calendarItem.id;
                     // Display name is subject, then ", location" if present, then " (cat1, cat2)"
                     // if there are categories, e.g. "Standup, Room 4 (Team)".
                     activity.DisplayName = calendarItem.subject +
-                                           (string.IsNullOrEmpty(calendarItem.location.displayName) ? "" : ", " + calendarItem.location.displayName + "")
+                                           (string.IsNullOrEmpty(calendarItem.location.displayName) ? "" : ", " + calendarItem.location.displayName)
                                            +
                                            (calendarItem.categories != null && calendarItem.categories.Count > 0
                                                ? " (" + string.Join(", ", calendarItem.categories) + ")"
                                                : "");
                     activity.AdditionalData = calendarItem.subject;
-                    activity.Group = @group;
+                    activity.Group = group;
 
                     if (!calendarItem.isAllDay)
                     {
                         // Clips the meeting to the viewed period: a 08:30–10:00 meeting viewed
                         // from 09:00 to 09:30 becomes 09:00–09:30.
-                        activity.StartTime = (@from > calendarItem.start.dateTime.ToLocalTime() ? @from : calendarItem.start.dateTime.ToLocalTime());
+                        activity.StartTime = (from > calendarItem.start.dateTime.ToLocalTime() ? from : calendarItem.start.dateTime.ToLocalTime());
                         activity.EndTime = (to < calendarItem.end.dateTime.ToLocalTime() ? to : calendarItem.end.dateTime.ToLocalTime());
                     }
                     else
                     {
                         // All-day events span the whole viewed period and are marked inactive, so
                         // they are kept apart from timed meetings.
-                        activity.StartTime = @from;
+                        activity.StartTime = from;
                         activity.EndTime = to;
                         activity.IsActive = false;
                     }
@@ -112,7 +112,7 @@ namespace ClientPlugins.Timelines.ExchangeCalendar
         /// before the match against the period start.
         /// </summary>
         private static Activity[] ToActivities(Func<Activity> getNewActivity,
-            Func<Finkit.ManicTime.Plugins.Groups.Group> getNewGroup, CalendarItemType[] calendarItems, DateTime @from,
+            Func<Finkit.ManicTime.Plugins.Groups.Group> getNewGroup, CalendarItemType[] calendarItems, DateTime from,
             DateTime to, TimeSpan dayStartShift)
         {
             var activities = new List<Activity>();
@@ -120,25 +120,25 @@ namespace ClientPlugins.Timelines.ExchangeCalendar
             group.DisplayName = "ExchangeCalenderGroup";
             group.Color = ColorHelper.RgbValuesToColor(235, 140, 35);
             group.SourceId = "ExchangeCalenderGroup";
-            @group.DisplayKey = @group.DisplayName;
+            group.DisplayKey = group.DisplayName;
             foreach (var calendarItem in calendarItems)
             {
                 if (!calendarItem.IsAllDayEvent ||
-                    @from.GetShiftedTime(dayStartShift) == calendarItem.Start.ToLocalTime())
+                    from.GetShiftedTime(dayStartShift) == calendarItem.Start.ToLocalTime())
                 {
                     var activity = getNewActivity();
                     activity.SourceId = calendarItem.ItemId.Id;
                     activity.DisplayName = calendarItem.Subject +
-                                           (string.IsNullOrEmpty(calendarItem.Location) ? "" : ", " + calendarItem.Location + "")
+                                           (string.IsNullOrEmpty(calendarItem.Location) ? "" : ", " + calendarItem.Location)
                                            + (calendarItem.Categories != null && calendarItem.Categories.Length > 0
                                                ? " (" + string.Join(", ", calendarItem.Categories) + ")"
                                                : "");
                     activity.AdditionalData = calendarItem.Subject;
-                    activity.Group = @group;
+                    activity.Group = group;
                     if (!calendarItem.IsAllDayEvent)
                     {
-                        activity.StartTime = (@from > calendarItem.Start.ToLocalTime()
-                            ? @from
+                        activity.StartTime = (from > calendarItem.Start.ToLocalTime()
+                            ? from
                             : calendarItem.Start.ToLocalTime());
                         activity.EndTime = (to < calendarItem.End.ToLocalTime()
                             ? to
@@ -146,7 +146,7 @@ namespace ClientPlugins.Timelines.ExchangeCalendar
                     }
                     else
                     {
-                        activity.StartTime = @from;
+                        activity.StartTime = from;
                         activity.EndTime = to;
                         activity.IsActive = false;
                     }

@@ -21,8 +21,8 @@ public partial class AddExchangeCalendarSourceTimelineViewModel : WizardModel<Ti
     private readonly ITimelineEntityFactory _timelineEntityFactory;
     private readonly Office365Authentication _authenticator;
     private readonly Office365Credentials _credentials;
-    private readonly Office365CalendarService _office365CalenderService;
-    private readonly IPE _iIpe;
+    private readonly Office365CalendarService _office365CalendarService;
+    private readonly IPE _ipe;
     private readonly GlobalAppSettings _globalAppSettings;
 
     private bool _firstConnect;
@@ -43,16 +43,16 @@ public partial class AddExchangeCalendarSourceTimelineViewModel : WizardModel<Ti
         ITimelineEntityFactory timelineEntityFactory,
         Office365Credentials credentials,
         Office365Authentication authentication,
-        Office365CalendarService office365CalenderService,
-        IPE iIpe,
+        Office365CalendarService office365CalendarService,
+        IPE ipe,
         GlobalAppSettings globalAppSettings)
     {
         _timelineFactory = timelineFactory;
         _timelineEntityFactory = timelineEntityFactory;
         _credentials = credentials;
         _authenticator = authentication;
-        _office365CalenderService = office365CalenderService;
-        _iIpe = iIpe;
+        _office365CalendarService = office365CalendarService;
+        _ipe = ipe;
         _globalAppSettings = globalAppSettings;
         
         Name = Translation.Current[Constants.Name];
@@ -107,7 +107,7 @@ public partial class AddExchangeCalendarSourceTimelineViewModel : WizardModel<Ti
             await _authenticator.RefreshTokenSilentlyAsync(_firstConnect).ConfigureAwait(false);
             // Reading today's calendar items checks that the token actually grants calendar
             // access, not just that it was issued.
-            await _office365CalenderService.GetCalendarItems(Clock.Now().Date, Clock.Now().Date);
+            await _office365CalendarService.GetCalendarItems(Clock.Now().Date, Clock.Now().Date);
             IsAuthSuccess = true;
         }
         catch (Exception exc)
