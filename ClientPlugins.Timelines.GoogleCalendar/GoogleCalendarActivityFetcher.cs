@@ -47,8 +47,8 @@ namespace ClientPlugins.Timelines.GoogleCalendar
                 // throws if the timeline is not a GoogleCalendarTimeline.
                 var events = _googleCalendarImporter.GetEvents(((GoogleCalendarTimeline)timeline).TimelineKey, 
                     groupProvider, activityProvider, ((GoogleCalendarTimeline)timeline).CalendarsToShow,
-                    WindowsDayStartShiftHelper.AsStartDateTime(date, (TimeSpan)dayStartShift),
-                    WindowsDayStartShiftHelper.AsStartDateTime(date + 1, (TimeSpan)dayStartShift));
+                    WindowsDayStartShiftHelper.AsStartDateTime(date, dayStartShift),
+                    WindowsDayStartShiftHelper.AsStartDateTime(date + 1, dayStartShift));
 
                 // Sorting happens per day only, so ordering across the whole range relies on the
                 // descending date loop.

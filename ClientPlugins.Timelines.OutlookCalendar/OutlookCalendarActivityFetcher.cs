@@ -41,9 +41,9 @@ namespace ClientPlugins.Timelines.OutlookCalendar {
                 Activity[] events = OutlookCalendarImporter.GetEvents(calendarTimeline.OutlookCalendars,
                     calendarTimeline.UseCategories, () => _timelineEntityFactory.Create<Group>(calendarTimeline), 
                     () => _timelineEntityFactory.Create<Activity>(calendarTimeline), 
-                    WindowsDayStartShiftHelper.AsStartDateTime(date, (TimeSpan) dayStartShift), 
-                    WindowsDayStartShiftHelper.AsStartDateTime(date + 1, (TimeSpan) dayStartShift),
-                    (TimeSpan) dayStartShift);
+                    WindowsDayStartShiftHelper.AsStartDateTime(date, dayStartShift), 
+                    WindowsDayStartShiftHelper.AsStartDateTime(date + 1, dayStartShift),
+                    dayStartShift);
                 // Within a day the events are sorted by end time, latest first, which keeps the
                 // whole sequence newest first.
                 foreach (Activity activity in events.OrderByDescending(a => a.EndTime)) {

@@ -46,7 +46,7 @@ namespace ClientPlugins.Timelines.OutlookCalendar {
                                                                                                   calendarTimeline.UseCategories, 
                                                                                                   () => _timelineEntityFactory.Create<Group>(calendarTimeline), 
                                                                                                   () => _timelineEntityFactory.Create<Activity>(calendarTimeline),
-                                                                                                  fromLocalTime, toLocalTime, (TimeSpan) _globalAppSettings.GetSnapshot(null, true).GetDayStartShift()), 
+                                                                                                  fromLocalTime, toLocalTime, _globalAppSettings.GetSnapshot(null, true).GetDayStartShift()), 
                                                                 new Folder[]{}, null)
                             }, null);
                         } catch (Exception ex) {
