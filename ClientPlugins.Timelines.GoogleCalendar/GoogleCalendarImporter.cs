@@ -50,24 +50,24 @@ public class GoogleCalendarImporter
                 // An all-day event that starts at or before the shifted start of from and ends at
                 // or after the shifted start of to is dropped.
                 return calendarGroup.CalendarEvents
-                    .Where(_ =>
+                    .Where(calendarEvent =>
                         //Filter out calendar events that are all day events and happen and in line with DayStart periods.
-                        !(_.IsAllDay && (_.StartTime.FromUnshiftedDateTime() <= from.AsStartDate(extendedDayStart) && _.EndTime.FromUnshiftedDateTime() >= to.AsStartDate(extendedDayStart))))
-                    .Select(_ =>
+                        !(calendarEvent.IsAllDay && (calendarEvent.StartTime.FromUnshiftedDateTime() <= from.AsStartDate(extendedDayStart) && calendarEvent.EndTime.FromUnshiftedDateTime() >= to.AsStartDate(extendedDayStart))))
+                    .Select(calendarEvent =>
                     {
                         var activity = createActivity();
 
-                        activity.SourceId = _.Id;
-                        activity.DisplayName = _.Summary + (!string.IsNullOrEmpty(_.Location) ? $" ({_.Location})" : string.Empty);
+                        activity.SourceId = calendarEvent.Id;
+                        activity.DisplayName = calendarEvent.Summary + (!string.IsNullOrEmpty(calendarEvent.Location) ? $" ({calendarEvent.Location})" : string.Empty);
                         activity.Group = group;
-                        activity.AdditionalData = _.Description;
+                        activity.AdditionalData = calendarEvent.Description;
                         // All-day events that pass the filter still appear, but as inactive
                         // entries.
-                        activity.IsActive = !_.IsAllDay;
+                        activity.IsActive = !calendarEvent.IsAllDay;
                         // Clip to the shown period: an event from 08:00 to 18:00 shown from 09:00
                         // to 17:00 becomes 09:00 to 17:00.
-                        activity.StartTime = from > _.StartTime ? from : _.StartTime;
-                        activity.EndTime = to < _.EndTime ? to : _.EndTime;
+                        activity.StartTime = from > calendarEvent.StartTime ? from : calendarEvent.StartTime;
+                        activity.EndTime = to < calendarEvent.EndTime ? to : calendarEvent.EndTime;
 
                         return activity;
                     });

@@ -29,8 +29,8 @@ namespace ClientPlugins.Timelines.GoogleCalendar
             var googleCalendarService = new GoogleCalendarService(pluginContext.ContentDir);
             serviceRegistry.RegisterInstance(googleCalendarService);
             sourceTypeRegistry.RegisterActivityFetcher(SourceTypeName, objectBuilder.Build<GoogleCalendarActivityFetcher>());
-            // One timeline type serves as both source and timeline name; the timeline factory on
-            // line 41 captures this same instance, so it must exist before that registration.
+            // One timeline type serves as both source and timeline name; the timeline factory below
+            // captures this same instance, so it must exist before that registration.
             var timelineType = new TimelineType(pluginContext.Spec,
                 SourceTypeName,
                 () => translator.GetTranslation("ManicTime.Plugin.GoogleCalendar.Name.Timeline"))

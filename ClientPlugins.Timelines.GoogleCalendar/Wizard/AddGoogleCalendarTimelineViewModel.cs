@@ -242,16 +242,16 @@ namespace ClientPlugins.Timelines.GoogleCalendar.Wizard {
 			// page.
 			googleCalendarTimeline.UpdateInterval = TimeSpan.FromMinutes( BinaryData.GetDouble( 0 ) );
 
-			var googleCalendarListItemArray
+			var checkedCalendars
 				= ( CalendarList ?? new GoogleCalendarListItem[0] ).Where( x => x.IsChecked ).ToArray();
 			// At least one calendar must be picked; otherwise the error is shown and the page does
 			// not advance.
-			if( !googleCalendarListItemArray.Any() ) {
+			if( !checkedCalendars.Any() ) {
 				Error = new ArgumentException( ResourceStrings.GetString( 27254 ) );
 				ConnectionStatusVisible = true;
 				return false;
 			}
-			googleCalendarTimeline.CalendarsToShow = googleCalendarListItemArray.Select( x => x.Id ).ToArray();
+			googleCalendarTimeline.CalendarsToShow = checkedCalendars.Select( x => x.Id ).ToArray();
 
 			if( State.EditedTimeline == null ) {
 				State.AddTimeline( googleCalendarTimeline );
