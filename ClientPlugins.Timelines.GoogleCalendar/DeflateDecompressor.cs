@@ -84,7 +84,7 @@ internal sealed class DeflateDecompressor
         {
             byte[] buffer = new byte[1024];
             int read;
-            while (count > 0 && (read = Read(buffer, 0, Math.Min(1024, count))) > 0)
+            while (count > 0 && (read = Read(buffer, 0, Math.Min(buffer.Length, count))) > 0)
             {
                 count -= read;
             }
@@ -98,7 +98,7 @@ internal sealed class DeflateDecompressor
             do
             {
             }
-            while (Read(buffer, 0, 1024) > 0);
+            while (Read(buffer, 0, buffer.Length) > 0);
         }
 
         private bool ReadBlockHeader()
@@ -122,14 +122,14 @@ internal sealed class DeflateDecompressor
             else if (blockType == FixedBlock)
             {
                 storedRemaining = 0;
-                tables = ai.jf;
+                tables = HuffmanHelper.FixedTables;
                 endOfBlock = false;
             }
             else if (blockType == DynamicBlock)
             {
-                ReadDynamicTables(bits, out am[] literalCodes, out am[] distanceCodes);
+                ReadDynamicTables(bits, out HuffmanCode[] literalCodes, out HuffmanCode[] distanceCodes);
                 storedRemaining = 0;
-                tables = ai.jl(literalCodes, distanceCodes);
+                tables = HuffmanHelper.BuildTables(literalCodes, distanceCodes);
                 endOfBlock = false;
             }
 
@@ -170,7 +170,7 @@ internal sealed class DeflateDecompressor
                             break;
                         }
 
-                        if (symbol < 256)
+                        if (symbol < EndOfBlockSymbol)
                         {
                             buffer[offset++] = (byte)symbol;
                             window.WriteByte((byte)symbol);
@@ -226,7 +226,7 @@ internal sealed class DeflateDecompressor
 
         private static int DecodeLength(BitSource source, int symbol)
         {
-            ai.jl(symbol, out int baseLength, out int extraBits);
+            HuffmanHelper.GetLengthBase(symbol, out int baseLength, out int extraBits);
             if (extraBits > 0)
             {
                 return baseLength + source.ReadBits(extraBits);
@@ -238,8 +238,8 @@ internal sealed class DeflateDecompressor
         private static int DecodeDistance(BitSource source, HuffmanNode tree)
         {
             int code = DecodeSymbol(source, tree);
-            int baseDistance = ai.jj[code];
-            int extraBits = ai.jk[code];
+            int baseDistance = HuffmanHelper.DistanceBases[code];
+            int extraBits = HuffmanHelper.DistanceExtraBits[code];
             if (extraBits <= 0)
             {
                 return baseDistance;
@@ -249,34 +249,34 @@ internal sealed class DeflateDecompressor
             return baseDistance + extra;
         }
 
-        private void ReadDynamicTables(BitSource source, out am[] literalCodes, out am[] distanceCodes)
+        private void ReadDynamicTables(BitSource source, out HuffmanCode[] literalCodes, out HuffmanCode[] distanceCodes)
         {
             int literalCount = source.ReadBits(5) + 257;
             int distanceCount = source.ReadBits(5) + 1;
             int codeLengthCount = source.ReadBits(4) + 4;
-            int[] order = ai.jg;
+            int[] order = HuffmanHelper.CodeLengthOrder;
             int[] codeLengthLengths = new int[19];
             for (int i = 0; i < codeLengthCount; i++)
             {
                 codeLengthLengths[order[i]] = source.ReadBits(3);
             }
 
-            HuffmanNode codeLengthTree = ai.ly(ai.jl(codeLengthLengths));
+            HuffmanNode codeLengthTree = HuffmanHelper.BuildTree(HuffmanHelper.CreateCodes(codeLengthLengths));
             int[] lengths = ReadCodeLengths(source, codeLengthTree, literalCount + distanceCount);
-            literalCodes = new am[literalCount];
+            literalCodes = new HuffmanCode[literalCount];
             for (int i = 0; i < literalCount; i++)
             {
-                literalCodes[i].jx = lengths[i];
+                literalCodes[i].Length = lengths[i];
             }
 
-            ai.jl(literalCodes);
-            distanceCodes = new am[distanceCount];
+            HuffmanHelper.AssignCodes(literalCodes);
+            distanceCodes = new HuffmanCode[distanceCount];
             for (int i = 0; i < distanceCount; i++)
             {
-                distanceCodes[i].jx = lengths[i + literalCount];
+                distanceCodes[i].Length = lengths[i + literalCount];
             }
 
-            ai.jl(distanceCodes);
+            HuffmanHelper.AssignCodes(distanceCodes);
         }
 
         private static int[] ReadCodeLengths(BitSource source, HuffmanNode tree, int count)

@@ -10,21 +10,21 @@ internal static class BinaryData
     internal static Exception Hidden() => new NotSupportedException("The hidden data is not decoded in this build.");
 }
 
-internal static class ai
+internal static class HuffmanHelper
 {
-    internal static HuffmanTables jf => throw BinaryData.Hidden();
-    internal static int[] jg => throw BinaryData.Hidden();
-    internal static int[] jj => throw BinaryData.Hidden();
-    internal static int[] jk => throw BinaryData.Hidden();
+    internal static HuffmanTables FixedTables => throw BinaryData.Hidden();
+    internal static int[] CodeLengthOrder => throw BinaryData.Hidden();
+    internal static int[] DistanceBases => throw BinaryData.Hidden();
+    internal static int[] DistanceExtraBits => throw BinaryData.Hidden();
 
-    internal static HuffmanTables jl(am[] literalCodes, am[] distanceCodes) => throw BinaryData.Hidden();
-    internal static void jl(int symbol, out int baseLength, out int extraBits) => throw BinaryData.Hidden();
-    internal static am[] jl(int[] codeLengths) => throw BinaryData.Hidden();
-    internal static void jl(am[] codes) => throw BinaryData.Hidden();
-    internal static HuffmanNode ly(am[] codes) => throw BinaryData.Hidden();
+    internal static HuffmanTables BuildTables(HuffmanCode[] literalCodes, HuffmanCode[] distanceCodes) => throw BinaryData.Hidden();
+    internal static void GetLengthBase(int symbol, out int baseLength, out int extraBits) => throw BinaryData.Hidden();
+    internal static HuffmanCode[] CreateCodes(int[] codeLengths) => throw BinaryData.Hidden();
+    internal static void AssignCodes(HuffmanCode[] codes) => throw BinaryData.Hidden();
+    internal static HuffmanNode BuildTree(HuffmanCode[] codes) => throw BinaryData.Hidden();
 }
 
-internal struct am
+internal struct HuffmanCode
 {
-    internal int jx;
+    internal int Length;
 }
