@@ -43,7 +43,7 @@ namespace ClientPlugins.Timelines.OutlookCalendar
 
             // The factory builds a fresh timeline per call, and its default display name comes
             // from the timeline type's translated name.
-            timelineTypeRegistry.RegisterTimelineFactory(TimelineTypeName, () => new OutlookCalendarTimeline(timelineType, TimelineTypeName, "OutlookCalendar.png", timeline => timeline.TimelineType.GetDefaultDisplayName.Invoke()));
+            timelineTypeRegistry.RegisterTimelineFactory(TimelineTypeName, () => new OutlookCalendarTimeline(timelineType, TimelineTypeName, "OutlookCalendar.png", timeline => timeline.TimelineType.GetDefaultDisplayName()));
             timelineTypeRegistry.RegisterTimeline(timelineType);
             timelineTypeRegistry.RegisterTimelineEntityFactory(TimelineTypeName, () => new SingleGroupActivity());
             // The 9 is passed through as given; the description is translated lazily like the

@@ -153,7 +153,7 @@ public class AddOutlookCalendarSourceTimelineViewModel : WizardModel<TimelineEdi
                 .ToList();
 
             // A single available calendar is preselected, so the user need not tick it to move on.
-            if (OutlookCalendars.Count() == 1)
+            if (OutlookCalendars.Count == 1)
             {
                 OutlookCalendars[0].IsChecked = true;
             }
@@ -192,7 +192,7 @@ public class AddOutlookCalendarSourceTimelineViewModel : WizardModel<TimelineEdi
         {
             // Any empty or non-integer interval is reset to the 30-second default before Connect
             // parses it, so the int.Parse in Connect never receives such text.
-            if (string.IsNullOrEmpty(UpdateInterval) || !int.TryParse(UpdateInterval, out var _))
+            if (string.IsNullOrEmpty(UpdateInterval) || !int.TryParse(UpdateInterval, out _))
             {
                 UpdateInterval = "30";
             }
