@@ -6,15 +6,15 @@ namespace Plugins.CustomTitle;
 /// </summary>
 public partial class CustomTitleRetreiver
 {
-    private const string RuleSeparator = "#";
+    private const string CommentMarker = "#";
     private const char RuleItemSeparator = '\t';
     private const string LocalRulesFileName = "CustomTitleRules.local.txt";
     private const string CommonRulesFileName = "CustomTitleRules.txt";
 
     private partial class Rule
     {
-        public const int DocumentIndex = 2;
-        public const int DocumentNameIndex = 3;
-        public const int ResultIndex = 4;
+        public const int DocumentPatternIndex = 2;
+        public const int TitleReplacementIndex = 3;
+        public const int DocumentReplacementIndex = 4;
     }
 }

@@ -116,24 +116,24 @@ namespace Plugins.CustomTitle
 
                 // Process names are compared ordinally and case-sensitively. Rules are tried in
                 // file order, and the first rule that yields a non-empty custom name wins.
-                foreach (var rule in Rules.Where(r => string.Equals(application.ProcessName, r.ProcessName2, StringComparison.Ordinal)))
+                foreach (var rule in Rules.Where(r => string.Equals(application.ProcessName, r.ProcessName, StringComparison.Ordinal)))
                 {
                     var customName = "";
                     var name = "";
-                    if (rule.TitleReplacement2 != null)
+                    if (rule.TitleReplacement != null)
                     {
                         string nameForRecentFileSearch;
                         // If a replacement rule finds no match, the next rule is tried. An empty
                         // replacement result does not skip the rule here, but it gives an empty
                         // customName, and the rule is then passed over further down.
-                        if (!TryGetValue(application.WindowTitle, rule.TitlePattern2, rule.TitleReplacement2, out nameForRecentFileSearch))
+                        if (!TryGetValue(application.WindowTitle, rule.TitlePattern, rule.TitleReplacement, out nameForRecentFileSearch))
                             continue;
 
                         customName = nameForRecentFileSearch;
                     }
                     else
                     {
-                        var match = Regex.Match(application.WindowTitle, rule.TitlePattern2);
+                        var match = Regex.Match(application.WindowTitle, rule.TitlePattern);
                         if (match.Success && match.Groups.Count >= 2)
                         {
                             // The first capture group that is non-empty after trimming is used.
@@ -148,21 +148,21 @@ namespace Plugins.CustomTitle
                         }
                     }
 
-                    if (rule.DocumentPattern2 != null)
+                    if (rule.DocumentPattern != null)
                     {
-                        if (rule.DocumentReplacement2 != null)
+                        if (rule.DocumentReplacement != null)
                         {
                             var nameForDetailsAndRecentFileSearch = "";
                             // A document pattern that does not match rejects the whole rule, even
                             // when the title already matched.
-                            if (!TryGetValue(application.WindowTitle, rule.DocumentPattern2, rule.DocumentReplacement2, out nameForDetailsAndRecentFileSearch))
+                            if (!TryGetValue(application.WindowTitle, rule.DocumentPattern, rule.DocumentReplacement, out nameForDetailsAndRecentFileSearch))
                                 continue;
 
                             name = nameForDetailsAndRecentFileSearch;
                         }
                         else
                         {
-                            var match = Regex.Match(application.WindowTitle, rule.DocumentPattern2);
+                            var match = Regex.Match(application.WindowTitle, rule.DocumentPattern);
                             if (match.Success && match.Groups.Count >= 2)
                             {
                                 for (var i = 1; i < match.Groups.Count; i++)
@@ -266,10 +266,10 @@ namespace Plugins.CustomTitle
                 // This runs inside the LocalRuleFile getter after the path is assigned, so reading
                 // LocalRuleFile here does not re-enter WatchFileChange.
                 localRuleFileWatcher = new CustomTitleFileWatcher(LocalRuleFile);
-                localRuleFileWatcher.Changed += CommonRuleFileWatcherOnChanged;
+                localRuleFileWatcher.Changed += RuleFileWatcherOnChanged;
                 localRuleFileWatcher.Start();
                 commonRuleFileWatcher = new CustomTitleFileWatcher(CommonRulesFile);
-                commonRuleFileWatcher.Changed += CommonRuleFileWatcherOnChanged;
+                commonRuleFileWatcher.Changed += RuleFileWatcherOnChanged;
                 commonRuleFileWatcher.Start();
             }
             catch (Exception ex)
@@ -285,14 +285,14 @@ namespace Plugins.CustomTitle
                 return;
 
             commonRuleFileWatcher.Stop();
-            commonRuleFileWatcher.Changed -= CommonRuleFileWatcherOnChanged;
+            commonRuleFileWatcher.Changed -= RuleFileWatcherOnChanged;
             commonRuleFileWatcher = null;
             localRuleFileWatcher.Stop();
-            localRuleFileWatcher.Changed -= CommonRuleFileWatcherOnChanged;
+            localRuleFileWatcher.Changed -= RuleFileWatcherOnChanged;
             localRuleFileWatcher = null;
         }
 
-        private void CommonRuleFileWatcherOnChanged(object sender, EventArgs eventArgs)
+        private void RuleFileWatcherOnChanged(object sender, EventArgs eventArgs)
         {
             lock (lockObj)
             {
@@ -320,22 +320,22 @@ namespace Plugins.CustomTitle
                 });
 
                 // Lines are split on Environment.NewLine, so on Windows a file with bare "\n"
-                // endings is read as one line. Lines starting with RuleSeparator are skipped. A
+                // endings is read as one line. Lines starting with CommentMarker are skipped. A
                 // line is kept only if RuleItemSeparator appears after its first character, so
                 // parts[1] always exists.
                 return fileContent.
                     Split(new[] { Environment.NewLine }, StringSplitOptions.RemoveEmptyEntries).
-                    Where(l => !l.StartsWith(RuleSeparator) && l.IndexOfAny(new[] { RuleItemSeparator }) > 0).
+                    Where(l => !l.StartsWith(CommentMarker) && l.IndexOfAny(new[] { RuleItemSeparator }) > 0).
                     Select(l =>
                     {
                         var parts = l.Split(RuleItemSeparator);
                         return new Rule
                         {
-                            ProcessName2 = parts[0].Trim(),
-                            TitlePattern2 = parts[1].Trim(),
-                            DocumentPattern2 = GetRuleField(parts, Rule.DocumentIndex),
-                            TitleReplacement2 = GetRuleField(parts, Rule.DocumentNameIndex),
-                            DocumentReplacement2 = GetRuleField(parts, Rule.ResultIndex)
+                            ProcessName = parts[0].Trim(),
+                            TitlePattern = parts[1].Trim(),
+                            DocumentPattern = GetRuleField(parts, Rule.DocumentPatternIndex),
+                            TitleReplacement = GetRuleField(parts, Rule.TitleReplacementIndex),
+                            DocumentReplacement = GetRuleField(parts, Rule.DocumentReplacementIndex)
                         };
                     }).
                     ToArray();
@@ -363,11 +363,11 @@ namespace Plugins.CustomTitle
         #region Types
         private partial class Rule
         {
-            public string ProcessName2 { get; set; }
-            public string TitlePattern2 { get; set; }
-            public string DocumentPattern2 { get; set; }
-            public string TitleReplacement2 { get; set; }
-            public string DocumentReplacement2 { get; set; }
+            public string ProcessName { get; set; }
+            public string TitlePattern { get; set; }
+            public string DocumentPattern { get; set; }
+            public string TitleReplacement { get; set; }
+            public string DocumentReplacement { get; set; }
         }
         #endregion Types
     }
