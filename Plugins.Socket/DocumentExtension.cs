@@ -26,7 +26,7 @@ namespace Plugins.Socket
 		{
 			var message = JsonConvert.DeserializeObject<BrowserMessage?>(e.Data);
 			if (message.ProcessId != null)
-				DocumentSocketServer.DocumentCacheById[(int)message.ProcessId] = message;
+				DocumentSocketServer.DocumentCacheById[message.ProcessId] = message;
 			else
 				DocumentSocketServer.DocumentCacheByProcessName[message.ProcessName.ToLower()] = message;
 		}

@@ -31,32 +31,23 @@ namespace Plugins.Socket
 		/// </summary>
 		public DocumentSocketServer()
 		{
-			Timer? clearUtimedTimer = null;
-			if (true)
+			TimeSpan? cacheExpirationTime = TimeSpan.FromMinutes(1);
+			CleanExpiredCache();
+
+			var clearTimer = new Timer()
 			{
-				TimeSpan? cacheExpirationTime = TimeSpan.FromMinutes(1);
-				if (true)
-				{
-					CleanUntimedCache();
+				AutoReset = true,
+				Interval  = 60_000,
+			};
+			clearTimer.Elapsed += OnClearTimerElapsed;
+			clearTimer.Start();
 
-					clearUtimedTimer = new Timer()
-					{
-						AutoReset = true,
-						Interval  = 60_000,
-					};
-					clearUtimedTimer.Elapsed += OnClearTimerElapsed;
-					clearUtimedTimer.Start();
-				}
-				if (true)
-				{
-					DocumentCacheById = new LruCache<int?, BrowserMessage>(null, expiryTime:cacheExpirationTime);
-					DocumentCacheByProcessName = new LruCache<string, BrowserMessage>(null, expiryTime:cacheExpirationTime);
-				}
+			DocumentCacheById = new LruCache<int?, BrowserMessage>(null, expiryTime:cacheExpirationTime);
+			DocumentCacheByProcessName = new LruCache<string, BrowserMessage>(null, expiryTime:cacheExpirationTime);
 
-				_webSocketServer = new WebSocketServer(System.Net.IPAddress.Loopback, _port, false);
-				_webSocketServer.AddWebSocketService<DocumentExtension>("/");
-				_webSocketServer.Start();
-			}
+			_webSocketServer = new WebSocketServer(System.Net.IPAddress.Loopback, _port, false);
+			_webSocketServer.AddWebSocketService<DocumentExtension>("/");
+			_webSocketServer.Start();
 		}
 
 		public static DocumentInfo? GetDocument(string processName, int? processId)
@@ -65,28 +56,27 @@ namespace Plugins.Socket
 
 			if (message != null)
 			{
-				DocumentInfo? documentInfo = GetDocument(message);
-				return documentInfo;
+				return GetDocument(message);
 			}
 
 			return null;
 		}
 
-		static DocumentInfo? GetDocument(BrowserMessage e)
+		static DocumentInfo? GetDocument(BrowserMessage message)
 		{
 			// if the document type isn't specified, try to get the document type automatically
-			if (e.DocumentType == null)
+			if (message.DocumentType == null)
 			{
-				return GetDocumentInfo(e);
+				return GetDocumentInfo(message);
 			}
-			string? documentType = e.DocumentType;
-			string? documentName = e.DocumentName;
+			string? documentType = message.DocumentType;
+			string? documentName = message.DocumentName;
 			if (documentName == null)
-				documentName = CleanupUrlIfNeeded(e.Document, documentType);
+				documentName = CleanupUrlIfNeeded(message.Document, documentType);
 
 			if (documentName != null)
 			{
-				string? documentGroup = e.DocumentGroup;
+				string? documentGroup = message.DocumentGroup;
 				if (documentGroup == null)
 					documentGroup = GetCompanyIfNeeded(documentName, documentType);
 				return new DocumentInfo
@@ -94,19 +84,19 @@ namespace Plugins.Socket
 					DocumentGroupName = documentGroup,
 					DocumentName = documentName,
 					DocumentType = documentType,
-					Title = e.Title
+					Title = message.Title
 				};
 			}
 
 			return null;
 		}
 		
-		private static DocumentInfo? GetDocumentInfo(BrowserMessage e)
+		private static DocumentInfo? GetDocumentInfo(BrowserMessage message)
 		{
 			// resolve document type based on a url
-			e.Document = e.Url;
-			e.DocumentType = "URL";
-			return GetDocument(e);
+			message.Document = message.Url;
+			message.DocumentType = "URL";
+			return GetDocument(message);
 		}
 
 		private static string? CleanupUrlIfNeeded(string? url, string docType)
@@ -171,7 +161,7 @@ namespace Plugins.Socket
 		/// <summary>
 		/// Drops expired entries; the first call comes before the caches exist.
 		/// </summary>
-		private static void CleanUntimedCache()
+		private static void CleanExpiredCache()
 		{
 			DocumentCacheById?.RemoveExpired();
 			DocumentCacheByProcessName?.RemoveExpired();
@@ -179,7 +169,7 @@ namespace Plugins.Socket
 
 		private void OnClearTimerElapsed(Object? source, ElapsedEventArgs e)
 		{
-			CleanUntimedCache();
+			CleanExpiredCache();
 		}
 	}
 }

@@ -13,8 +13,7 @@ namespace Plugins.Socket
 
 		public DocumentInfo? GetDocument(ApplicationInfo application)
 		{
-			var documentInfo = DocumentSocketServer.GetDocument(application.ProcessName, application.ProcessId);
-			return documentInfo;
+			return DocumentSocketServer.GetDocument(application.ProcessName, application.ProcessId);
 		}
 	}
 }
