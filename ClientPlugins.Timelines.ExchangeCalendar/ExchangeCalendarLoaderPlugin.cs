@@ -33,7 +33,7 @@ namespace ClientPlugins.Timelines.ExchangeCalendar
             serviceRegistry.RegisterInstance<Office365Authentication>();
             serviceRegistry.RegisterInstance<Office365CalendarService>();
             serviceRegistry.RegisterInstance<Office365Credentials>();
-            var exchangeCalendarDayViewLoader = objectBuilder.Build<ExchangeCalendarDayViewLoader>(Array.Empty<ConstructorParameter>());
+            var exchangeCalendarDayViewLoader = objectBuilder.Build<ExchangeCalendarDayViewLoader>();
 
             // Multiple instances are allowed, so several calendars can each have their own
             // timeline.
@@ -54,7 +54,7 @@ namespace ClientPlugins.Timelines.ExchangeCalendar
                 serviceLocator.GetInstance<Wizard.AddExchangeCalendarSourceTimelineViewModel>);
 
             sourceTypeRegistry.RegisterDayViewLoader(ExchangeCalendarLoaderPluginConstants.TimelineTypeName, exchangeCalendarDayViewLoader);
-            var activityFetcher = objectBuilder.Build<ExchangeCalendarActivityFetcher>(Array.Empty<ConstructorParameter>());
+            var activityFetcher = objectBuilder.Build<ExchangeCalendarActivityFetcher>();
 
             sourceTypeRegistry.RegisterActivityFetcher(ExchangeCalendarLoaderPluginConstants.TimelineTypeName, activityFetcher);
 

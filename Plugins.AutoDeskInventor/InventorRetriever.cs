@@ -51,7 +51,7 @@ public class InventorRetriever: DocumentRetreiverBase
             else
             {
                 docInfoResult = new DocumentInfo();
-                docInfoResult.DocumentGroupName = System.IO.Path.GetFileNameWithoutExtension(fullDocumentName);
+                docInfoResult.DocumentGroupName = Path.GetFileNameWithoutExtension(fullDocumentName);
                 docInfoResult.DocumentName = fullDocumentName;
                 docInfoResult.DocumentType = "Design";
             }
