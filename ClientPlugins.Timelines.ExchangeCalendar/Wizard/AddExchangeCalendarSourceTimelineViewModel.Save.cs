@@ -14,7 +14,7 @@ public partial class AddExchangeCalendarSourceTimelineViewModel
     /// True once connected: the new or edited timeline is then saved with this page's values and the
     /// signed-in credentials.
     /// </summary>
-    private bool HasNoErrors()
+    private bool SaveTimeline()
     {
         if (!IsAuthSuccess)
             return false;

@@ -148,7 +148,7 @@ public partial class AddExchangeCalendarSourceTimelineViewModel : WizardModel<Ti
         // wizard.
         if (string.IsNullOrEmpty(UpdateInterval) || !int.TryParse(UpdateInterval, out _))
             UpdateInterval = UpdateMinimalTime;
-        if (HasNoErrors())
+        if (SaveTimeline())
             return true;
 
         // Reveals the status panel so the user can see why the page cannot be finished.
